@@ -432,7 +432,7 @@ namespace VPNMonitor
             eveSecu.Assert();
             // If the source is registered under a different log, it is deleted first, since a
             // source can belong to only one log. The check below then recreates it under myLog.
-            if (System.Diagnostics.EventLog.LogNameFromSourceName(source, ".") != myLog)
+            if (System.Diagnostics.EventLog.SourceExists(source, ".") && System.Diagnostics.EventLog.LogNameFromSourceName(source, ".") != myLog)
             {
                 System.Diagnostics.EventLog.DeleteEventSource(source);
             }

@@ -26,7 +26,11 @@ namespace VPNMonitor
 
         private void timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            TestConnection();
+            // Проверки идут по одной: тик, пришедший во время проверки, ждёт её конца
+            lock (timer)
+            {
+                TestConnection();
+            }
         }
 
 
@@ -44,6 +48,7 @@ namespace VPNMonitor
                 if (hostName == null) return false;
                 System.Net.NetworkInformation.Ping ping = new System.Net.NetworkInformation.Ping();                
                 System.Net.NetworkInformation.PingReply reply = ping.Send(hostName);
+                ping.Dispose();
                 if (reply.Status != System.Net.NetworkInformation.IPStatus.Success)
                 {
                     // Не смогли пропинговать указанный хост
@@ -152,6 +157,7 @@ namespace VPNMonitor
                     // Disconnect errors are swallowed so that the redial below still runs.
                     vbJoinProcess.StartInfo.Arguments = QuoteArgument(ConfigurationManager.AppSettings["ConnectionName"]) + " /DISCONNECT";
                     vbJoinProcess.Start();
+                    vbJoinProcess.Dispose();
                     // The one-second pause lets the disconnect settle before dialling again. Start
                     // is not awaited, so without the pause the dial could race the hang-up.
                     System.Threading.Thread.Sleep(1000); // Делаем задержку, чтоб не отвалить сессию VPN
@@ -172,6 +178,7 @@ namespace VPNMonitor
                 // Start does not wait for rasdial to finish, so dial success is only known from
                 // the next timer check.
                 vbJoinProcess.Start();
+                vbJoinProcess.Dispose();
             }
             catch (Exception ex)
             {
@@ -206,7 +213,7 @@ namespace VPNMonitor
             // Запускаем таймер для периодической проверки соединения с VPN
             timer = new System.Timers.Timer(Convert.ToDouble(ConfigurationManager.AppSettings["Period"]));
             // The timer fires on thread-pool threads. A check longer than Period, from retries and
-            // sleeps, can overlap the next tick and dial concurrently.
+            // sleeps, makes the next tick wait in timer_Elapsed instead of dialling concurrently.
             timer.AutoReset = true;
             timer.Elapsed += timer_Elapsed;
             timer.Start();
@@ -215,6 +222,7 @@ namespace VPNMonitor
         public void Stop()
         {
             Logger.Log("Останавливаем VPN monitor... ");
+            timer.Stop();
         }
 
 
@@ -456,6 +464,7 @@ namespace VPNMonitor
             log.MaximumKilobytes = 1024 * 4;
             
             log.WriteEntry(text, entryType);
+            log.Dispose();
         }
 
         /// <summary>

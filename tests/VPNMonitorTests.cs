@@ -42,26 +42,52 @@ namespace VPNMonitor
             Assert.Contains("   Error | Текущее соединение с Office VPN не обнаружено", log.Last());
         }
 
+        [Fact]
+        public void EventLogRegistersItsSourceOnFirstWrite()
+        {
+            string eventLogs = Path.Combine(Path.GetTempPath(), "VPNMonitor.EventLog");
+            if (Directory.Exists(eventLogs)) Directory.Delete(eventLogs, true);
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + eventLogs);
+            AppDomain domain = CreateDomain("EventLog", "Log.Type", "EventLog");
+            // Журналы Mono не знают ModifyOverflowPolicy, поэтому сама запись после регистрации источника падает
+            Record.Exception(() => domain.DoCallBack(LogError));
+            AppDomain.Unload(domain);
+            Assert.Equal("VPNMonitorServiceLog", System.Diagnostics.EventLog.LogNameFromSourceName("VPNMonitorService", "."));
+        }
+
         /// <summary>
         /// Запускает монитор, как служба, в новом домене со своим тестовым хостом и числом попыток (Mono не перечитывает настройки после RefreshSection);
         /// ждёт нужное число вызовов rasdial и возвращает строки лога
         /// </summary>
         private static string[] StartMonitor(string testHost, string attemptsCount, int rasdialCalls)
         {
-            Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            config.AppSettings.Settings["TestHost"].Value = testHost;
-            config.AppSettings.Settings["TestAttemptsCount"].Value = attemptsCount;
-            string configFile = Path.Combine(Path.GetTempPath(), testHost + ".config");
-            config.SaveAs(configFile);
             string logFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["Log.FileName"]);
             File.Delete(logFile);
             File.Delete(RasdialLog);
-            AppDomain domain = AppDomain.CreateDomain(testHost, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configFile });
+            AppDomain domain = CreateDomain(testHost, "TestHost", testHost, "TestAttemptsCount", attemptsCount);
             domain.DoCallBack(StartService);
             for (int i = 0; i < 50 && (!File.Exists(RasdialLog) || File.ReadAllLines(RasdialLog).Length < rasdialCalls); i++)
                 Thread.Sleep(100);
             AppDomain.Unload(domain);
             return File.Exists(logFile) ? File.ReadAllLines(logFile) : new string[0];
+        }
+
+        /// <summary>
+        /// Создаёт домен с копией тестовых настроек, где заменены пары ключ, значение
+        /// </summary>
+        private static AppDomain CreateDomain(string name, params string[] settings)
+        {
+            Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            for (int i = 0; i < settings.Length; i += 2)
+                config.AppSettings.Settings[settings[i]].Value = settings[i + 1];
+            string configFile = Path.Combine(Path.GetTempPath(), name + ".config");
+            config.SaveAs(configFile);
+            return AppDomain.CreateDomain(name, null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configFile });
+        }
+
+        private static void LogError()
+        {
+            Logger.Log("ошибка", LogLevel.Error);
         }
 
         private static void StartService()

@@ -128,22 +128,22 @@ namespace VPNMonitor
                         " не обнаружено или работает с ошибками, соединяемся.. ", LogLevel.Error);
 
             // Если в процессе проверки соединения с интернетом были ошибки, то пытаемся устанавливать переустанавливать VPN соединение
-            VNPConnect();
+            VPNConnect();
         }
 
         /// <summary>
         /// Подключение к VPN через Rasdial
         /// </summary>
-        private void VNPConnect()
+        private void VPNConnect()
         {
-            VNPConnect(true);
+            VPNConnect(true);
         }
 
         /// <summary>
         /// Подключение к VPN через Rasdial
         /// </summary>
         /// <param name="breakCurrentConnection"></param>
-        private void VNPConnect(bool breakCurrentConnection)
+        private void VPNConnect(bool breakCurrentConnection)
         {
             if (breakCurrentConnection)
             {
@@ -206,7 +206,7 @@ namespace VPNMonitor
             Logger.Log("Стартуем VPN monitor... ");
 
             //// Вначале установим соединение
-            VNPConnect(false);
+            VPNConnect(false);
             //// Запускаем сразу же проверку
             TestConnection();
             

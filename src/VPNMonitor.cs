@@ -68,10 +68,10 @@ namespace VPNMonitor
 
         private void TestConnection()
         {
-            TestConnection(GetTestAttempsCount, GetTestAttempsInterval);
+            TestConnection(TestAttemptsCount, TestAttemptsInterval);
         }
 
-        private int GetTestAttempsCount
+        private int TestAttemptsCount
         {
             get
             {
@@ -84,7 +84,7 @@ namespace VPNMonitor
             }
         }
 
-        private int GetTestAttempsInterval
+        private int TestAttemptsInterval
         {
             get
             {
@@ -100,7 +100,7 @@ namespace VPNMonitor
         /// <summary>
         /// Проверка текущего соединения
         /// </summary>
-        private void TestConnection(int attemptsCount, int attempsInterval)
+        private void TestConnection(int attemptsCount, int attemptsInterval)
         {
             // Each attempt tries TestHost and then TestHost2, and either one answering ends the
             // check. The link is redialled only after every attempt has failed on both hosts. If
@@ -117,7 +117,7 @@ namespace VPNMonitor
                 if (i < attemptsCount - 1)
                 {
                     // Если это не последняя попытка проверки соединения, то делаем задержку перед следующей попыткой
-                    Thread.Sleep(attempsInterval);
+                    Thread.Sleep(attemptsInterval);
                     // The number logged is the count of attempts already failed, not the number of
                     // the attempt about to start.
                     Logger.Log("Предыдущий тест был неудачным! Начинаем повторную проверку соединения (попытка № " + (i + 1) + ").. " , LogLevel.Warning);

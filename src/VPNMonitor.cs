@@ -151,13 +151,13 @@ namespace VPNMonitor
 
                 try
                 {
-                    System.Diagnostics.Process vbJoinProcess = new System.Diagnostics.Process();
-                    vbJoinProcess.StartInfo.CreateNoWindow = true;
-                    vbJoinProcess.StartInfo.FileName = "C:\\Windows\\system32\\rasdial.exe";
+                    System.Diagnostics.Process rasdialProcess = new System.Diagnostics.Process();
+                    rasdialProcess.StartInfo.CreateNoWindow = true;
+                    rasdialProcess.StartInfo.FileName = "C:\\Windows\\system32\\rasdial.exe";
                     // Disconnect errors are swallowed so that the redial below still runs.
-                    vbJoinProcess.StartInfo.Arguments = QuoteArgument(ConfigurationManager.AppSettings["ConnectionName"]) + " /DISCONNECT";
-                    vbJoinProcess.Start();
-                    vbJoinProcess.Dispose();
+                    rasdialProcess.StartInfo.Arguments = QuoteArgument(ConfigurationManager.AppSettings["ConnectionName"]) + " /DISCONNECT";
+                    rasdialProcess.Start();
+                    rasdialProcess.Dispose();
                     // The one-second pause lets the disconnect settle before dialling again. Start
                     // is not awaited, so without the pause the dial could race the hang-up.
                     System.Threading.Thread.Sleep(1000); // Делаем задержку, чтоб не отвалить сессию VPN
@@ -170,15 +170,15 @@ namespace VPNMonitor
             // Соединимся
             try
             {
-                System.Diagnostics.Process vbJoinProcess = new System.Diagnostics.Process();
-                vbJoinProcess.StartInfo.CreateNoWindow = true;
-                vbJoinProcess.StartInfo.FileName = "C:\\Windows\\system32\\rasdial.exe";
-                vbJoinProcess.StartInfo.Arguments = QuoteArgument(ConfigurationManager.AppSettings["ConnectionName"]) 
+                System.Diagnostics.Process rasdialProcess = new System.Diagnostics.Process();
+                rasdialProcess.StartInfo.CreateNoWindow = true;
+                rasdialProcess.StartInfo.FileName = "C:\\Windows\\system32\\rasdial.exe";
+                rasdialProcess.StartInfo.Arguments = QuoteArgument(ConfigurationManager.AppSettings["ConnectionName"]) 
                     + " " + QuoteArgument(ConfigurationManager.AppSettings["Login"]) + " " + QuoteArgument(ConfigurationManager.AppSettings["Password"]);
                 // Start does not wait for rasdial to finish, so dial success is only known from
                 // the next timer check.
-                vbJoinProcess.Start();
-                vbJoinProcess.Dispose();
+                rasdialProcess.Start();
+                rasdialProcess.Dispose();
             }
             catch (Exception ex)
             {
@@ -472,7 +472,7 @@ namespace VPNMonitor
         /// </summary>        
         private static void LogToFile(string message, LogLevel level)
         {
-            DateTime vbDate = System.DateTime.Now;
+            DateTime now = System.DateTime.Now;
             // File writes lock on the singleton instance, so timer callbacks and the startup
             // thread never interleave lines in the file. Event log writes take no lock.
             lock (Instance)
@@ -485,7 +485,7 @@ namespace VPNMonitor
                     {
                         // Sample line: "2024.01.05 13.07.42 |  Warning | text". The level is
                         // padded on the left to 8 characters so the message column lines up.
-                        writer.WriteLine(vbDate.ToString("yyyy.MM.dd HH.mm.ss") + " | " + level.ToString().PadLeft(8,' ') + " | " + message);                        
+                        writer.WriteLine(now.ToString("yyyy.MM.dd HH.mm.ss") + " | " + level.ToString().PadLeft(8,' ') + " | " + message);                        
                         writer.Close();
                     }
                 }

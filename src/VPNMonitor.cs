@@ -435,9 +435,7 @@ namespace VPNMonitor
         {
             string source = "VPNMonitorService";
             string myLog = "VPNMonitorServiceLog";
-            System.Diagnostics.EventLogPermission eveSecu = 
-                new System.Diagnostics.EventLogPermission(System.Diagnostics.EventLogPermissionAccess.Administer, ".");
-            eveSecu.Assert();
+            new System.Diagnostics.EventLogPermission(System.Diagnostics.EventLogPermissionAccess.Administer, ".").Assert();
             // If the source is registered under a different log, it is deleted first, since a
             // source can belong to only one log. The check below then recreates it under myLog.
             if (System.Diagnostics.EventLog.SourceExists(source, ".") && System.Diagnostics.EventLog.LogNameFromSourceName(source, ".") != myLog)
@@ -450,9 +448,8 @@ namespace VPNMonitor
                 // may not have caught up with the deletion above. This adds five seconds to any
                 // write that has to register the source.
                 System.Threading.Thread.Sleep(5000);//Обязательна задержка,чтобы ОС успела переобновить службу событий системы. 
-                System.Diagnostics.EventSourceCreationData vsec = 
-                    new System.Diagnostics.EventSourceCreationData(source, myLog);
-                System.Diagnostics.EventLog.CreateEventSource(vsec);
+                System.Diagnostics.EventLog.CreateEventSource(
+                    new System.Diagnostics.EventSourceCreationData(source, myLog));
                 
             }
             // Each write opens a new EventLog instance and reapplies the size and overflow

@@ -313,17 +313,17 @@ namespace VPNMonitor
         /// <summary>
         /// Тип лога
         /// </summary>
-        public static LogType logType = (LogType)Enum.Parse(typeof(LogType),ConfigurationSettings.AppSettings["Log.Type"]);
+        public static LogType logType = (LogType)Enum.Parse(typeof(LogType),ConfigurationManager.AppSettings["Log.Type"]);
 
         /// <summary>
         /// Путь к файлу
         /// </summary>
-        private static string logFileName = ConfigurationSettings.AppSettings["Log.FileName"];
+        private static string logFileName = ConfigurationManager.AppSettings["Log.FileName"];
 
         /// <summary>
         /// Необходимый уровень логика.
         /// </summary>
-        private static LogLevel logLevel = (LogLevel)Enum.Parse(typeof(LogLevel), ConfigurationSettings.AppSettings["Log.Level"]);
+        private static LogLevel logLevel = (LogLevel)Enum.Parse(typeof(LogLevel), ConfigurationManager.AppSettings["Log.Level"]);
 
         /// <summary>
         /// Ссылка на экземпляр Logger. Синглтон-паттерн.
